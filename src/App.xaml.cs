@@ -1,0 +1,5 @@
+using System.Windows;
+namespace Rs232Tester;
+public partial class App : Application
+{
+}
