@@ -120,7 +120,11 @@ public partial class MainWindow : Window
         string portName = CmbPorts.SelectedItem.ToString()!;
         // The rate is read from the combo's text because it is editable, so a typed rate outside
         // the list is used too.
-        int baudRate = Convert.ToInt32(CmbBaudRate.Text);
+        if (!int.TryParse(CmbBaudRate.Text, out int baudRate))
+        {
+            MessageBox.Show("Введите скорость порта числом!", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         int dataBits = (int)CmbDataBits.SelectedItem!;
         Parity parity = (Parity)CmbParity.SelectedItem!;
         StopBits stopBits = (StopBits)CmbStopBits.SelectedItem!;
@@ -145,6 +149,7 @@ public partial class MainWindow : Window
             // checkboxes, which stay editable while disconnected.
             _serialPort.DtrEnable = ChkDtr.IsChecked ?? false;
             _serialPort.RtsEnable = ChkRts.IsChecked ?? false;
+            _serialPort.BreakState = ChkBreak.IsChecked ?? false;
             UpdateOutputLeds();
 
             UpdateConnectionStatus(true);
